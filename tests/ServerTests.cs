@@ -68,6 +68,14 @@ namespace testwebsv
             return fx.client.SendAsync(msg).Result;
         }
 
+        // Sends the request as it is written, where HttpClient would tidy its URL
+        private NetworkStream Raw(string request)
+        {
+            NetworkStream stream = new TcpClient("127.0.0.1", fx.client.BaseAddress.Port).GetStream();
+            stream.Write(Encoding.ASCII.GetBytes(request));
+            return stream;
+        }
+
         private static string Text(HttpResponseMessage res)
         {
             return res.Content.ReadAsStringAsync().Result;
@@ -89,6 +97,11 @@ namespace testwebsv
             Assert.Equal(HttpStatusCode.OK, res.StatusCode);
             Assert.Equal("text/plain", res.Content.Headers.ContentType.MediaType);
             Assert.Equal("hello text", Text(res));
+
+            string outside = fx.root + "-outside.txt";
+            File.WriteAllText(outside, "outside");
+            using (NetworkStream stream = Raw("GET /../" + Path.GetFileName(outside) + " HTTP/1.1\r\nHost: x\r\n\r\n"))
+                Assert.StartsWith("HTTP/1.1 404", new StreamReader(stream).ReadLine());
         }
 
         [Fact]
@@ -130,6 +143,7 @@ namespace testwebsv
             Assert.Equal(HttpStatusCode.OK, res.StatusCode);
             Assert.Equal("text/plain", res.Content.Headers.ContentType.MediaType);
             Assert.Empty(Bytes(res));
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Head, "nope.txt").StatusCode);
         }
 
         [Fact]
@@ -141,6 +155,7 @@ namespace testwebsv
             Assert.Equal("new1", File.ReadAllText(file));
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "put.txt", "new2").StatusCode);
             Assert.Equal("new2", File.ReadAllText(file));
+            Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Put, "nodir/put.txt", "new3").StatusCode);
 
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "put.txt").StatusCode);
             Assert.False(File.Exists(file));
@@ -169,6 +184,7 @@ namespace testwebsv
         public void PerlScriptReadsPostBody()
         {
             Write("echo.pl", EchoScript);
+            Raw("POST /echo.pl HTTP/1.1\r\nHost: x\r\nContent-Length: 100\r\n\r\nname").Dispose();
 
             Assert.Equal("Q= M=POST B=name=abc", Text(Send(HttpMethod.Post, "echo.pl", "name=abc")));
         }

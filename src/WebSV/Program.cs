@@ -23,12 +23,20 @@ namespace testwebsv
                 HttpListenerContext context = listener.GetContext();
                 ThreadPool.QueueUserWorkItem(delegate
                 {
-                    RequestGroup rg = new RequestGroup(docroot);
-                    rg.req = context.Request;
-                    rg.res = context.Response;
-                    rg.myport = port;
-                    rg.ReadRequest();
-                    rg.SendResponse();
+                    try
+                    {
+                        RequestGroup rg = new RequestGroup(docroot);
+                        rg.req = context.Request;
+                        rg.res = context.Response;
+                        rg.myport = port;
+                        rg.ReadRequest();
+                        rg.SendResponse();
+                    }
+                    catch (Exception)
+                    {
+                        // the client went away mid-request: drop its connection, keep serving
+                        context.Response.Abort();
+                    }
                 });
             }
         }

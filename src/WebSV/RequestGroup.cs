@@ -32,7 +32,7 @@ namespace testwebsv
             //パラメータを切り出す
             string[] pstr = req.RawUrl.Split('?');
 			
-			path=docroot + pstr[0];
+			path=docroot + req.Url.AbsolutePath;
 			
 			if(Directory.Exists(path)==true && path.Substring(path.Length-1,1)!="/")
 			{
@@ -656,7 +656,7 @@ namespace testwebsv
 	                }
 	                catch (Exception)
 	                {
-	                    res.StatusCode = 204;
+	                    res.StatusCode = 500;
 	                }
 	                res.Close();
 	                return;
@@ -678,7 +678,7 @@ namespace testwebsv
 	                }
 	                catch (Exception)
 	                {
-	                    res.StatusCode = 204;
+	                    res.StatusCode = 500;
 	                }
 	                res.Close();
 	                return;
@@ -746,6 +746,8 @@ namespace testwebsv
 
                             res.OutputStream.Write(bodybuf, 0, bodybuf.Length);
                         }
+                        else if (!File.Exists(docroot + "/error.html"))
+                            res.StatusCode = 404;
                     }
 	            }
 	            catch (Exception)
