@@ -34,7 +34,7 @@ namespace testwebsv
                     }
                     catch (Exception)
                     {
-                        // the client went away mid-request: drop its connection, keep serving
+                        // a request that fails, such as a client gone mid-body: drop its connection, keep serving
                         context.Response.Abort();
                     }
                 });
