@@ -714,8 +714,8 @@ namespace testwebsv
 	                else if (File.Exists(path) == true)
 	                {
 	                    //ファイルがあったらそのまま出力する
-	                    string MineType = Mime.GetMimeType(ext);
-	                    res.AddHeader("Content-Type", MineType);
+	                    string MimeType = Mime.GetMimeType(ext);
+	                    res.AddHeader("Content-Type", MimeType);
 	
 	                    bodybuf = File.ReadAllBytes(path);
 						if(req.HttpMethod.ToLower()!="head")
@@ -733,8 +733,8 @@ namespace testwebsv
                             if (File.Exists(docroot + "/error.html"))
                             {
                                 bodybuf = File.ReadAllBytes(docroot + "/error.html");
-                                string MineType = Mime.GetMimeType(".html");
-                                res.AddHeader("Content-Type", MineType);
+                                string MimeType = Mime.GetMimeType(".html");
+                                res.AddHeader("Content-Type", MimeType);
                             }
                             else
                             {
