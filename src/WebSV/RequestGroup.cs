@@ -91,7 +91,7 @@ namespace testwebsv
 					}
 				}
 
-                body = System.Text.Encoding.UTF8.GetString(bodybuff, 0, totalsize);
+                body = Encoding.UTF8.GetString(bodybuff, 0, totalsize);
 			}
 		}
         public bool IsExec(string ext)
@@ -151,7 +151,7 @@ namespace testwebsv
         }
         public string SetRunCGI(string path)
         {
-            StreamReader sr = new StreamReader(path, System.Text.Encoding.GetEncoding("Shift_JIS"));
+            StreamReader sr = new StreamReader(path, Encoding.GetEncoding("Shift_JIS"));
             string rnLine = sr.ReadLine();
             rnLine = rnLine.Trim();
             scriptexe = rnLine.Substring(2);
@@ -160,7 +160,7 @@ namespace testwebsv
             
             sr.Close();
 
-            string rcgi = System.IO.Path.GetFileName(scriptexe);
+            string rcgi = Path.GetFileName(scriptexe);
             
             string[] exe = rcgi.Split(' ');
             string exe1 = exe[0];
@@ -228,7 +228,7 @@ namespace testwebsv
         }
         public byte[] RunExec(string path,string dirname)
         {
-				ProcessStartInfo startInfo=new System.Diagnostics.ProcessStartInfo();
+				ProcessStartInfo startInfo=new ProcessStartInfo();
 				string[] perlstr = scriptexe.Split(' ');
 				string perlfile = String.Empty;
 				
@@ -274,8 +274,8 @@ namespace testwebsv
 						exeargs=perlstr[1];
 						if(perlstr[0]=="java")
 						{
-							string dirstr=System.IO.Path.GetDirectoryName(argpath);
-							string fstr=System.IO.Path.GetFileName(argpath);
+							string dirstr=Path.GetDirectoryName(argpath);
+							string fstr=Path.GetFileName(argpath);
 							string[] sss=fstr.Split('.');
 							if(sss.Length==2 && sss[1]=="jar")
 							{
@@ -386,7 +386,7 @@ namespace testwebsv
                     {
                         headerbuf[ii] = buffall[ii];
                     }
-                    string header1 = System.Text.Encoding.UTF8.GetString(headerbuf, 0, headerbuf.Length);
+                    string header1 = Encoding.UTF8.GetString(headerbuf, 0, headerbuf.Length);
                     SetResponseHeader(header1);
                 }
                 
@@ -466,9 +466,9 @@ namespace testwebsv
             switch (osInfo.Platform)
             {
                 case PlatformID.Win32Windows:
-                    if (System.Environment.OSVersion.Version.Major == 4)
+                    if (osInfo.Version.Major == 4)
                     {
-                        switch (System.Environment.OSVersion.Version.Minor)
+                        switch (osInfo.Version.Minor)
                         {
                             case 0:
                                 myOSstr = "Windows 95";
@@ -696,7 +696,7 @@ namespace testwebsv
 	                        ext=SetRunCGI(path);
 	                    }
 	
-	                    string dirname = System.IO.Path.GetDirectoryName(path);
+	                    string dirname = Path.GetDirectoryName(path);
 	
 	                    // 環境変数を登録
 	                    SetEnvlist(ext);
@@ -741,7 +741,7 @@ namespace testwebsv
                                 res.StatusCode = 404;
 
                                 string NotFoundstr = "Not Found. " + path;
-                                bodybuf = System.Text.Encoding.Unicode.GetBytes(NotFoundstr);
+                                bodybuf = Encoding.Unicode.GetBytes(NotFoundstr);
                             }
 
                             res.OutputStream.Write(bodybuf, 0, bodybuf.Length);
@@ -757,7 +757,7 @@ namespace testwebsv
 	                {
 	                    res.StatusCode = 501;
 	                    string errorstr = "Error.";
-	                    bodybuf = System.Text.Encoding.Unicode.GetBytes(errorstr);
+	                    bodybuf = Encoding.Unicode.GetBytes(errorstr);
 	                    res.OutputStream.Write(bodybuf,0,bodybuf.Length);
 	                }
 	                catch (Exception)
