@@ -172,16 +172,15 @@ namespace testwebsv
                 if (perlexe.Length >= 2)
                 {
                     
-                    string[] perlexe2 = scriptexe.Split(' ');
-                    for (int j = 1; j < perlexe2.Length; j++)
+                    for (int j = 1; j < perlexe.Length; j++)
                     {
                         if (j == 1)
                         {
-                            scriptexe = perlexe2[j];
+                            scriptexe = perlexe[j];
                         }
                         else
                         {
-                            scriptexe = scriptexe + " " + perlexe2[j];
+                            scriptexe = scriptexe + " " + perlexe[j];
                         }
                     }
                     if (perlexe[1].ToLower() == "perl")
@@ -386,8 +385,7 @@ namespace testwebsv
                     {
                         headerbuf[ii] = buffall[ii];
                     }
-                    string header1 = Encoding.UTF8.GetString(headerbuf, 0, headerbuf.Length);
-                    SetResponseHeader(header1);
+                    SetResponseHeader(Encoding.UTF8.GetString(headerbuf, 0, headerbuf.Length));
                 }
                 
 
@@ -538,8 +536,7 @@ namespace testwebsv
             }
             if (req.AcceptTypes != null)
             {
-                string headerstr = GetHeaderLine(req.AcceptTypes);
-                SetEnv("HTTP_ACCEPT", headerstr);
+                SetEnv("HTTP_ACCEPT", GetHeaderLine(req.AcceptTypes));
             }
             else
             {
@@ -547,9 +544,7 @@ namespace testwebsv
             }
             if (req.ContentLength64 > 0)
             {
-                long ctl = req.ContentLength64;
-                string ctllen = ctl.ToString();
-                SetEnv("CONTENT_LENGTH", ctllen);
+                SetEnv("CONTENT_LENGTH", req.ContentLength64.ToString());
             }
             else
             {
@@ -557,8 +552,7 @@ namespace testwebsv
             }
             if (req.Cookies != null && req.Cookies.Count > 0)
             {
-                string cookiestr = GetCookieLine(req.Cookies);
-                SetEnv("HTTP_COOKIE", cookiestr);
+                SetEnv("HTTP_COOKIE", GetCookieLine(req.Cookies));
             }
             else
             {
@@ -566,8 +560,7 @@ namespace testwebsv
             }
             if (req.UserLanguages != null)
             {
-                string langstr = GetHeaderLine(req.UserLanguages);
-                SetEnv("HTTP_ACCEPT_LANGUAGE", langstr);
+                SetEnv("HTTP_ACCEPT_LANGUAGE", GetHeaderLine(req.UserLanguages));
             }
             else
             {
@@ -591,9 +584,7 @@ namespace testwebsv
             }
             if (req.UserHostAddress != null)
             {
-                string[] hadd1 = req.UserHostAddress.Split(':');
-                string tmp=hadd1[0];
-                SetEnv("SERVER_ADDR", tmp);
+                SetEnv("SERVER_ADDR", req.UserHostAddress.Split(':')[0]);
             }
             else
             {
@@ -610,8 +601,7 @@ namespace testwebsv
             }
             SetEnv("SERVER_PROTOCOL", "HTTP/1.0");
             SetEnv("SERVER_SOFTWARE", "Tanjun/1.0 (" + GetOSString() + ")");
-            string DocumentRoot = docroot.Replace('\\', '/');
-            SetEnv("DOCUMENT_ROOT", DocumentRoot);
+            SetEnv("DOCUMENT_ROOT", docroot.Replace('\\', '/'));
             if (req.ContentType != null)
             {
                 SetEnv("CONTENT_TYPE", req.ContentType);
@@ -621,9 +611,7 @@ namespace testwebsv
                 SetEnv("CONTENT_TYPE", String.Empty);
             }
             SetEnv("REMOTE_ADDR", req.RemoteEndPoint.Address.ToString());
-            string ScriptFileName = Path.GetFullPath(path);
-            ScriptFileName = ScriptFileName.Replace('\\', '/');
-            SetEnv("SCRIPT_FILENAME", ScriptFileName);
+            SetEnv("SCRIPT_FILENAME", Path.GetFullPath(path).Replace('\\', '/'));
             string[] qstr=req.RawUrl.Split('?');
             if (qstr != null)
             {
