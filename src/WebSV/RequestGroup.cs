@@ -228,21 +228,21 @@ namespace testwebsv
         public byte[] RunExec(string path,string dirname)
         {
 				ProcessStartInfo startInfo=new ProcessStartInfo();
-				string[] perlstr = scriptexe.Split(' ');
-				string perlfile = String.Empty;
+				string[] exeparts = scriptexe.Split(' ');
+				string exefile = String.Empty;
 				
 				if (scriptexe == String.Empty)
-					perlfile = path;
+					exefile = path;
 				else
-					perlfile = perlstr[0];
+					exefile = exeparts[0];
 
-                if (perlfile.ToLower().IndexOf("/usr") >= 0)
+                if (exefile.ToLower().IndexOf("/usr") >= 0)
                 {
                     // UNIX/LINUXは/User/bin/perlのような扱いで扱うことにする
-                    perlfile = Path.GetFileName(perlfile);
+                    exefile = Path.GetFileName(exefile);
                 }
 
-				startInfo.FileName=perlfile;
+				startInfo.FileName=exefile;
 				// カレントフォルダ
 				startInfo.WorkingDirectory=dirname;
 				if(req.HttpMethod.ToLower()=="post" || req.HttpMethod.ToLower()=="head")
@@ -264,25 +264,25 @@ namespace testwebsv
 					//スクリプト実行
 					string argpath=path.Replace("\"", String.Empty);
 					string exeargs=String.Empty;
-					if(perlstr.Length==1)
+					if(exeparts.Length==1)
 					{
 						exeargs="\""+argpath+"\"";
 					}
-					if(perlstr.Length==2)
+					if(exeparts.Length==2)
 					{
-						exeargs=perlstr[1];
-						if(perlstr[0]=="java")
+						exeargs=exeparts[1];
+						if(exeparts[0]=="java")
 						{
 							string dirstr=Path.GetDirectoryName(argpath);
 							string fstr=Path.GetFileName(argpath);
-							string[] sss=fstr.Split('.');
-							if(sss.Length==2 && sss[1]=="jar")
+							string[] fparts=fstr.Split('.');
+							if(fparts.Length==2 && fparts[1]=="jar")
 							{
-								exeargs+=" \"" + argpath + "\" \""+sss[0]+"\"";
+								exeargs+=" \"" + argpath + "\" \""+fparts[0]+"\"";
 							}
 							else
 							{
-								exeargs+=" \"" + dirstr + "\" \""+sss[0]+"\"";
+								exeargs+=" \"" + dirstr + "\" \""+fparts[0]+"\"";
 							}
 						}
 						else
@@ -400,17 +400,17 @@ namespace testwebsv
 		
 		public void SetResponseHeader(string str)
 		{
-			string[] stt=str.Split('\n');
-			for(int i = 0; i < stt.Length; i++)
+			string[] lines=str.Split('\n');
+			for(int i = 0; i < lines.Length; i++)
 			{
-				if(stt[i]==String.Empty || stt[i]=="\r")
+				if(lines[i]==String.Empty || lines[i]=="\r")
 					break;
-				int pos=stt[i].IndexOf(":");
+				int pos=lines[i].IndexOf(":");
 				if(pos<0)
 					break;
-				string hstr=stt[i].Substring(0,pos);
+				string hstr=lines[i].Substring(0,pos);
 				hstr=hstr.Trim();
-				string vstr=stt[i].Substring(pos+1);
+				string vstr=lines[i].Substring(pos+1);
 				vstr=vstr.Trim();
 				res.AddHeader(hstr,vstr);
 			}
